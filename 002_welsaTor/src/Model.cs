@@ -1,0 +1,9 @@
+namespace welsaTor
+{
+    /// <summary>
+    /// Declares no members, so instances hold no state.
+    /// </summary>
+    public class Model
+    {
+    }
+}
