@@ -45,11 +45,11 @@ namespace gardaNix {
             await gardaNixLibrary.App.Settings.checkupdates(System.Reflection.Assembly.GetExecutingAssembly().GetName().Version);
         }
 
-        public Login(string message)
+        public Login(string AuthUpdateMsg)
         {
             InitializeComponent();
             this.Show();
-            notify(message);
+            notify(AuthUpdateMsg);
 
         }
 

@@ -1,7 +1,7 @@
 // Stand-in for the VPN provider's web API, which is not reachable here: an HTTP server on loopback
 // that answers the calls gardaNixLibrary makes, from its own data file (data.json).
 //   POST /login      {email, password}  -> {error, message, userinfo, product}
-//   POST /servers    {email, password}  -> every server of every protocol, with the account's favourites
+//   POST /servers    {email, password}  -> every server of every protocol, marked with the account's favourites
 //   POST /favourite  {email, password, server_id, favourite} -> {error}
 //   GET  /ip                            -> the caller's IP and its location {ip, city, country, latitude, longitude}
 //   GET  /version                       -> {version, url} of the latest release
@@ -80,8 +80,8 @@ namespace gardaNixApi
                         ? new JObject { ["error"] = true, ["message"] = "Invalid Credentials" }
                         : new JObject { ["error"] = false, ["message"] = "", ["userinfo"] = account["userinfo"], ["product"] = account["product"] };
                     break;
-                case "/servers" when account != null:
-                    result = new JArray(servers(accountFavourites(account)));
+                case "/servers":
+                    result = new JArray(servers(account == null ? new HashSet<int>() : accountFavourites(account)));
                     break;
                 case "/favourite" when account != null:
                     lock (favourites)
@@ -97,7 +97,6 @@ namespace gardaNixApi
                     }
                     result = new JObject { ["error"] = false };
                     break;
-                case "/servers":
                 case "/favourite":
                     status = 401;
                     result = new JObject { ["error"] = true, ["message"] = "Invalid Credentials" };

@@ -213,7 +213,7 @@ namespace gardaNix.Screens {
             }
         }
         public static void toaster(string message) {
-
+            new toast(message).Show();
         }
         public void OpenVPNLogs_Tick(object sender, EventArgs e) {
             string path = App.Settings.openvpnLogPath;

@@ -14,6 +14,8 @@ using System.Threading;
 
 namespace gardaNix.Screens.Pages
 {
+    using App = gardaNixLibrary.App;
+
     public partial class Home : System.Windows.Controls.Page
     {
 

@@ -12,7 +12,7 @@ using gardaNixLibrary;
 namespace gardaNix.Screens.Pages
 {
     /// <summary>
-    /// Interaction logic for setting.xaml
+    /// Interaction logic for Options.xaml
     /// </summary>
     public partial class Options : Page
     {

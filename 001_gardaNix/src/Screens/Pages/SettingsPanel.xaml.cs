@@ -5,6 +5,8 @@ using System.Windows.Controls;
 
 namespace gardaNix.Screens.Pages
 {
+    using App = gardaNixLibrary.App;
+
     /// <summary>
     /// Interaction logic for SettingsPanel.xaml
     /// </summary>
