@@ -28,6 +28,26 @@ namespace gardaNix.Tests
         }
 
         [Fact]
+        public async Task ApiUnreachable_SignInFailsWithoutInvalidCredentials_AndKeepsTheServers()
+        {
+            await StandIns.signIn();
+            string saved = App.Settings.apiUrl;
+            App.Settings.apiUrl = "http://localhost:1/";
+            try
+            {
+                LoginResponse offline = await vpn.authenticate(StandIns.email, StandIns.password);
+                Assert.True(offline.error);
+                Assert.DoesNotContain("Invalid Credentials", offline.message);
+                await App.Settings.updateservers();
+                Assert.Equal(20, App.Settings.getServers().Length);
+            }
+            finally
+            {
+                App.Settings.apiUrl = saved;
+            }
+        }
+
+        [Fact]
         public void ShortName_IsTheInitialsOfEachWord()
         {
             App.Settings.setName("jane  van Doe");
