@@ -16,13 +16,21 @@ namespace DotRas
         public const string Vpn = "vpn";
     }
 
+    /// <summary>
+    /// The VPN devices that Windows installs, one a protocol.
+    /// </summary>
     public class RasDevice
     {
+        private static readonly RasDevice[] devices = { new RasDevice { Name = "WAN Miniport (IKEv2)" }, new RasDevice { Name = "WAN Miniport (L2TP)" }, new RasDevice { Name = "WAN Miniport (PPTP)" } };
+
         public string Name { get; private set; }
 
-        public static RasDevice Create(string name, string deviceType)
+        /// <summary>
+        /// The first device whose name holds name, or null.
+        /// </summary>
+        public static RasDevice GetDeviceByName(string name, string deviceType)
         {
-            return new RasDevice { Name = name };
+            return devices.FirstOrDefault(device => device.Name.Contains(name));
         }
     }
 

@@ -111,7 +111,7 @@ namespace gardaNixLibrary
             {
                 book.Open(phoneBookPath);
                 book.Entries.Remove(App.Settings.appName);
-                RasEntry entry = RasEntry.CreateVpnEntry(App.Settings.appName, server.ip, strategy, RasDevice.Create(App.Settings.appName + " " + protocol, RasDeviceType.Vpn));
+                RasEntry entry = RasEntry.CreateVpnEntry(App.Settings.appName, server.ip, strategy, RasDevice.GetDeviceByName("(" + (protocol == "IKEV2" ? "IKEv2" : protocol) + ")", RasDeviceType.Vpn));
                 entry.Options.UsePreSharedKey = protocol == "L2TP";
                 book.Entries.Add(entry);
                 if (entry.Options.UsePreSharedKey)
