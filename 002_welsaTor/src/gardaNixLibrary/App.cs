@@ -44,6 +44,7 @@ namespace gardaNixLibrary
             public static string openAppPath => folder();
             public static string openvpnaccPath => Path.Combine(folder(), "account.txt");
             public static string openvpnLogPath => Path.Combine(folder(), "openvpn.log");
+            private static string settingsFile => Path.Combine(folder(), "settings.json");
 
             internal static string folder()
             {
@@ -54,7 +55,7 @@ namespace gardaNixLibrary
             {
                 lock (store)
                 {
-                    string file = Path.Combine(folder(), "settings.json");
+                    string file = settingsFile;
                     JToken value = File.Exists(file) ? JObject.Parse(File.ReadAllText(file))[key] : null;
                     return value == null || value.Type == JTokenType.Null ? fallback : value.ToObject<T>();
                 }
@@ -64,7 +65,7 @@ namespace gardaNixLibrary
             {
                 lock (store)
                 {
-                    string file = Path.Combine(folder(), "settings.json");
+                    string file = settingsFile;
                     JObject all = File.Exists(file) ? JObject.Parse(File.ReadAllText(file)) : new JObject();
                     all[key] = value == null ? JValue.CreateNull() : JToken.FromObject(value);
                     File.WriteAllText(file, all.ToString());

@@ -145,9 +145,17 @@ namespace gardaNixLibrary
             }
         }
 
+        /// <summary>
+        /// The active RAS connections of the entries named after appName.
+        /// </summary>
+        private static RasConnection[] connections()
+        {
+            return RasConnection.GetActiveConnections().Where(c => c.EntryName.Contains(App.Settings.appName)).ToArray();
+        }
+
         private static void hangUp()
         {
-            foreach (RasConnection connection in RasConnection.GetActiveConnections().Where(c => c.EntryName.Contains(App.Settings.appName)))
+            foreach (RasConnection connection in connections())
             {
                 connection.HangUp();
             }
@@ -161,7 +169,7 @@ namespace gardaNixLibrary
         {
             try
             {
-                if (RasConnection.GetActiveConnections().Any(c => c.EntryName.Contains(App.Settings.appName)))
+                if (connections().Any())
                 {
                     return true;
                 }
