@@ -53,10 +53,12 @@ namespace gardaNix {
 
         }
 
+        private ToastNotifications.Notifier notifier;
+
         private void notify(string Message){
             loading.Visibility = Visibility.Hidden;
 
-            var notifier = new ToastNotifications.Notifier(cfg =>
+            notifier = notifier ?? new ToastNotifications.Notifier(cfg =>
             {
                 cfg.PositionProvider = new ToastNotifications.Position.WindowPositionProvider(
                     parentWindow: this,

@@ -96,6 +96,8 @@ namespace gardaNix.Screens {
             return true;
         }
         public async void reConnect(Server server) {
+            // The new server is stored first, so whichever path dials next dials it.
+            setServer(server);
             // While connected, this flag makes onDisconnect redial after the tunnel drops.
             reconnect = true;
             if (!vpn.isConnected()) {
@@ -107,7 +109,6 @@ namespace gardaNix.Screens {
             else {
                 await disconnect();
             }
-            setServer(server);
         }
         public void setServer(Server server) {
             App.Settings.setServer(server);
@@ -207,7 +208,8 @@ namespace gardaNix.Screens {
                     catch { }
                     App.Settings.connecting = false;
                 }
-                catch (Exception) {
+                catch (Exception ex) {
+                    vpn.logException(ex);
                     return;
                 }
             }
@@ -312,12 +314,10 @@ namespace gardaNix.Screens {
                 }
             }
             catch {
-                App.Settings.IntentionalDisconnect = false;
                 return true;
             }
-            // Every path out of onDisconnect clears IntentionalDisconnect, so it never carries
-            // over to the next drop.
-            App.Settings.IntentionalDisconnect = false;
+            // IntentionalDisconnect stays set until the next connect() clears it, so a drop event
+            // that arrives after this is still taken as the user's.
             return true;
         }
         public async void connect() {
@@ -463,6 +463,11 @@ namespace gardaNix.Screens {
             OpenVpnStatus.Stop();
             OpenVpnLogs.Stop();
             RedialCheck.Stop();
+            // Their handlers are removed too, so a closed window no longer reacts to their ticks.
+            OpenVpnStatus.Tick -= OpenVpnStatus_Tick;
+            RedialCheck.Tick -= RedialCheck_Tick;
+            ConnectionChecker.Tick -= ConnectionChecker_Tick;
+            vpn.OpenVpnLogs.Tick -= OpenVPNLogs_Tick;
         }
 
         private void helpBtn_Click(object sender, RoutedEventArgs e) {

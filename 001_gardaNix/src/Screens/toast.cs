@@ -6,7 +6,7 @@ namespace gardaNix.Screens {
     /// </summary>
     public class toast : global::System.Windows.Window, global::System.Windows.Markup.IComponentConnector {
 
-        private static System.Windows.Threading.DispatcherTimer timer;
+        private System.Windows.Threading.DispatcherTimer timer;
 
         internal System.Windows.Controls.Image imgaboutactive;
         internal System.Windows.Controls.TextBlock message;
@@ -25,10 +25,12 @@ namespace gardaNix.Screens {
         }
 
         private void Timer_Tick(object sender, System.EventArgs e) {
+            timer.Stop();
             this.Close();
         }
 
         private void btnClose_Click(object sender, System.Windows.RoutedEventArgs e){
+            timer.Stop();
             this.Close();
         }
 

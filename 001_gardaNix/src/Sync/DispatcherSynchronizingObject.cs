@@ -29,7 +29,8 @@ namespace gardaNix.Sync
         {
             var dispatcherAsyncResult = result as DispatcherAsyncResult;
             var dispatcherOperation = dispatcherAsyncResult?.AsyncState as DispatcherOperation;
-            return dispatcherOperation?.Wait();
+            dispatcherOperation?.Wait();
+            return dispatcherOperation?.Result;
         }
 
         public object Invoke(Delegate method, object[] args)

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.NetworkInformation;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
@@ -37,6 +38,11 @@ namespace gardaNixLibrary
         private static readonly HttpClient http = new HttpClient();
         private static readonly object logLock = new object();
         private static Process openvpn;
+        /// <summary>
+        /// One Notifier a window, kept while the window lives. Typed object, so that loading vpn
+        /// needs no WPF assembly.
+        /// </summary>
+        private static readonly ConditionalWeakTable<object, object> notifiers = new ConditionalWeakTable<object, object>();
 
         private static string phoneBookPath => Path.Combine(App.Settings.folder(), App.Settings.appName + ".pbk");
 
@@ -266,14 +272,14 @@ namespace gardaNixLibrary
         {
             window.Dispatcher.Invoke(() =>
             {
-                Notifier notifier = new Notifier(cfg =>
+                Notifier notifier = (Notifier)notifiers.GetValue(window, parent => new Notifier(cfg =>
                 {
                     cfg.PositionProvider = new WindowPositionProvider(parentWindow: window, corner: Corner.TopCenter, offsetX: 0, offsetY: 350);
                     cfg.LifetimeSupervisor = new TimeAndCountBasedLifetimeSupervisor(
                         notificationLifetime: TimeSpan.FromSeconds(3),
                         maximumNotificationCount: MaximumNotificationCount.FromCount(5));
                     cfg.Dispatcher = window.Dispatcher;
-                });
+                }));
                 notifier.ShowError(message, new MessageOptions { FontSize = 12, ShowCloseButton = false, FreezeOnMouseEnter = true, UnfreezeOnMouseLeave = true });
             });
         }

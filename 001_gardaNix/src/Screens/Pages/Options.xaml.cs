@@ -84,12 +84,14 @@ namespace gardaNix.Screens.Pages
         {
             try
             {
-                RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
-                if (registryKey.GetValue("gardaNix") == null)
+                using (RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true))
                 {
-                    return false;
+                    if (registryKey.GetValue("gardaNix") == null)
+                    {
+                        return false;
+                    }
+                    return true;
                 }
-                return true;
             }
             catch
             {
@@ -262,17 +264,19 @@ namespace gardaNix.Screens.Pages
         {
             try
             {
-                RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
-                Assembly executingAssembly = Assembly.GetExecutingAssembly();
-                if (isChecked)
+                using (RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true))
                 {
+                    Assembly executingAssembly = Assembly.GetExecutingAssembly();
+                    if (isChecked)
                     {
-                        registryKey.SetValue(executingAssembly.GetName().Name, AppDomain.CurrentDomain.BaseDirectory + "gardaNix.exe");
+                        {
+                            registryKey.SetValue(executingAssembly.GetName().Name, AppDomain.CurrentDomain.BaseDirectory + "gardaNix.exe");
+                        }
                     }
-                }
-                else
-                {
-                    registryKey.DeleteValue(executingAssembly.GetName().Name);
+                    else
+                    {
+                        registryKey.DeleteValue(executingAssembly.GetName().Name);
+                    }
                 }
             }
             catch

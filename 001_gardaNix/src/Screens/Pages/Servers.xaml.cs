@@ -97,7 +97,7 @@ namespace gardaNix.Screens.Pages
             favClicked = true;
             Server server = (Server)((Button)sender).DataContext;
             // The toggle is shown before the server call. If favserver or the lookup fails, the
-            // exception is dropped and the stored servers keep the old state.
+            // exception is logged and the stored servers keep the old state.
             server.is_favourited = !server.is_favourited;
             this.listitems();
             try
@@ -105,13 +105,14 @@ namespace gardaNix.Screens.Pages
 
                 await gardaNixLibrary.vpn.favserver(server);
                 // The lookup is over all servers, not only the current protocol's. First throws if
-                // the id is not stored, and the catch swallows that.
+                // the id is not stored, and the catch logs that.
                 Server[] srvs = gardaNixLibrary.App.Settings.getServers();
                 srvs.Where((Server item) => item.id == server.id).First().is_favourited = server.is_favourited;
                 gardaNixLibrary.App.Settings.setServers(srvs);
             }
-            catch
+            catch (Exception ex)
             {
+                gardaNixLibrary.vpn.logException(ex);
             }
         }
 
