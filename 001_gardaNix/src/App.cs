@@ -14,7 +14,7 @@ namespace gardaNix {
         /// <summary>
         /// _mutex
         /// </summary>
-        private readonly System.Threading.Mutex _mutex = new System.Threading.Mutex(true, "gardaNix.exe");
+        private readonly System.Threading.Mutex _mutex = new System.Threading.Mutex(true, MUTEXNAME);
 
         protected override void OnActivated(System.EventArgs e) {
             if (!_mutex.WaitOne(System.TimeSpan.Zero))

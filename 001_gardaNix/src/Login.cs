@@ -40,7 +40,7 @@ namespace gardaNix {
             InitializeComponent();
         }
 
-        private async System.Threading.Tasks.Task checkUpdtes()
+        private async System.Threading.Tasks.Task checkUpdates()
         {
             await gardaNixLibrary.App.Settings.checkupdates(System.Reflection.Assembly.GetExecutingAssembly().GetName().Version);
         }
@@ -71,7 +71,7 @@ namespace gardaNix {
                     maximumNotificationCount: ToastNotifications.Lifetime.MaximumNotificationCount.FromCount(5));
                 cfg.Dispatcher = System.Windows.Application.Current.Dispatcher;
             });
-            var tmpoptions = new ToastNotifications.Core.MessageOptions
+            var options = new ToastNotifications.Core.MessageOptions
             {
                 FontSize = 12,
                 ShowCloseButton = false,
@@ -80,11 +80,11 @@ namespace gardaNix {
                 UnfreezeOnMouseLeave = true
             };
                 gardaNixLibrary.App.Settings.setLoggedin(false);
-                notifier.ShowError(Message, tmpoptions);
+                notifier.ShowError(Message, options);
         }
         
-        private bool validateEmpty(string String){
-            if (string.IsNullOrEmpty(String) || string.IsNullOrWhiteSpace(String)){
+        private bool validateEmpty(string text){
+            if (string.IsNullOrEmpty(text) || string.IsNullOrWhiteSpace(text)){
                 return true;
             }else{
                 return false;
@@ -194,7 +194,7 @@ namespace gardaNix {
         {
             gardaNixLibrary.App.Settings.openInternet();
             gardaNixLibrary.App.Settings.opentcpudp();
-            await checkUpdtes();
+            await checkUpdates();
         }
 
         private bool _contentLoaded;

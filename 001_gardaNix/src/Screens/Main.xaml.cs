@@ -50,7 +50,6 @@ namespace gardaNix.Screens {
         public bool reconnect;
         public Main() {
             InitializeComponent();
-            ImageBrush finalColor = new ImageBrush();
             connectionStatus.Tick += ConnectionStatus_Tick;
             // OpenVpnStatus gets its interval in onConnected, and ConnectionChecker gets its
             // interval in connect().
@@ -114,25 +113,25 @@ namespace gardaNix.Screens {
             App.Settings.setServer(server);
         }
         public async void CheckOpenVPNStatus() {
-            bool openvpnconnectedvariable = false;
+            bool openvpnConnected = false;
             foreach (NetworkInterface item in NetworkInterface.GetAllNetworkInterfaces()) {
                 // An OpenVPN tunnel counts as alive while an up, non-tunnel, non-loopback adapter
                 // has "TAP-Windows" in its description. If there is none, the disconnect handling
                 // runs. onConnected polls this every second.
                 if (item.OperationalStatus == OperationalStatus.Up && item.NetworkInterfaceType != NetworkInterfaceType.Tunnel && item.NetworkInterfaceType != NetworkInterfaceType.Loopback) {
                     if (item.Description.Contains("TAP-Windows")) {
-                        openvpnconnectedvariable = true;
+                        openvpnConnected = true;
                     }
                 }
             }
-            if (!openvpnconnectedvariable) {
+            if (!openvpnConnected) {
                 await onDisconnect();
             }
         }
         public void Begin() {
-            Server currentServerVariable = App.Settings.getServer();
-            lblconnect.Content = currentServerVariable.name;
-            flagconnect.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(currentServerVariable.flag, UriKind.Relative));
+            Server currentServer = App.Settings.getServer();
+            lblconnect.Content = currentServer.name;
+            flagconnect.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(currentServer.flag, UriKind.Relative));
             name.Content = App.Settings.getName();
             email.Content = App.Settings.getEmail();
             userShortName.Content = App.Settings.getShortName();
@@ -162,8 +161,8 @@ namespace gardaNix.Screens {
         public void loadinggif(bool visibility) {
             try {
                 if (visibility == false) {
-                    ((Main)Application.Current.Windows.OfType<Main>().First(item => item.Name == "Main1")).LoadingText.Visibility = Visibility.Collapsed;
-                    ((Main)Application.Current.Windows.OfType<Main>().First(item => item.Name == "Main1")).LoadingText.Content = "";
+                    Application.Current.Windows.OfType<Main>().First(item => item.Name == "Main1").LoadingText.Visibility = Visibility.Collapsed;
+                    Application.Current.Windows.OfType<Main>().First(item => item.Name == "Main1").LoadingText.Content = "";
                 }
                 // Cancel is hidden every time, so it appears only through ConnectionChecker_Tick.
                 btnCancel.Visibility = Visibility.Collapsed;
@@ -199,11 +198,11 @@ namespace gardaNix.Screens {
                         OpenVpnStatus.Interval = TimeSpan.FromSeconds(1);
                         OpenVpnStatus.Start();
                     }
-                    Server cconnserve = vpn.getConnectedServer();
+                    Server connectedServer = vpn.getConnectedServer();
                     App.Settings.setServerConnect();
                     try {
-                        lblconnect.Content = cconnserve.name;
-                        lblLocation.Content = cconnserve.name;
+                        lblconnect.Content = connectedServer.name;
+                        lblLocation.Content = connectedServer.name;
                     }
                     catch { }
                     App.Settings.connecting = false;
@@ -240,8 +239,8 @@ namespace gardaNix.Screens {
                     }
                 }
             }
-            catch (IOException a) {
-                vpn.logException(a);
+            catch (IOException ex) {
+                vpn.logException(ex);
             }
         }
         public async Task<bool> onDisconnect() {
@@ -291,15 +290,15 @@ namespace gardaNix.Screens {
                         // centered on screen when it is hidden.
                         if (App.Settings.getinternetKillSwitch() && !App.Settings.iscloseInternet()) {
                             App.Settings.closeInternet();
-                            Pages.internetkillswitch ip = new Pages.internetkillswitch();
-                            ip.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-                            ip.Owner = this;
+                            Pages.internetkillswitch killSwitchWindow = new Pages.internetkillswitch();
+                            killSwitchWindow.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+                            killSwitchWindow.Owner = this;
                             if (this.IsVisible) {
-                                ip.ShowDialog();
+                                killSwitchWindow.ShowDialog();
                             }
                             else {
-                                ip.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-                                ip.Show();
+                                killSwitchWindow.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+                                killSwitchWindow.Show();
                             }
                         }
                         else {
@@ -444,10 +443,10 @@ namespace gardaNix.Screens {
 
         public async void Main1_Loaded(object sender, RoutedEventArgs e) {
             Begin();
-            await checkUpdtes();
+            await checkUpdates();
         }
 
-        private async Task checkUpdtes() {
+        private async Task checkUpdates() {
             Version curVersion = Assembly.GetExecutingAssembly().GetName().Version;
             await Task.Delay(2000);
             await App.Settings.checkupdates(curVersion);

@@ -31,12 +31,12 @@ namespace gardaNix.Screens.Pages
         /// rebinds ServerList and drops any search filter.
         /// </summary>
         public void listitems() {
-            List<Server> nservers = new List<Server>();
+            List<Server> servers = new List<Server>();
             foreach (var server in App.Settings.getServers(App.Settings.defaultProtocol))
             {
-                nservers.Add(server);
+                servers.Add(server);
             }
-            DataContext = nservers;
+            DataContext = servers;
         }
         public Home()
         {
@@ -68,13 +68,13 @@ namespace gardaNix.Screens.Pages
 
                     // Runs on the UI thread. The window that holds this page is closed before the
                     // login window is shown.
-                    System.Windows.Application.Current.Dispatcher.Invoke((Action)(() =>
+                    System.Windows.Application.Current.Dispatcher.Invoke(() =>
                     {
                         Login login = new Login(AuthUpdateMsg: "Your username or password has been changed.");
                         Window.GetWindow(this).Close();
                         login.Show();
                        
-                    }));
+                    });
                 }
             });
             thread.Start();
@@ -264,13 +264,13 @@ namespace gardaNix.Screens.Pages
 
         private void TextBox_KeyUp(object sender, KeyEventArgs e)
         {
-            List<Server> nservers = new List<Server>();
+            List<Server> servers = new List<Server>();
             // Case-insensitive substring match on the name; empty text matches every server.
             foreach (Server server in App.Settings.getServers(App.Settings.defaultProtocol).Where(item => item.name.ToLower().Contains(searchServer.Text.ToLower())))
             {
-                nservers.Add(server);
+                servers.Add(server);
             }
-            DataContext = nservers;
+            DataContext = servers;
         }
 
         private void searchServer_TextChanged(object sender, TextChangedEventArgs e)

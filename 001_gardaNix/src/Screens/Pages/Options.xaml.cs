@@ -28,9 +28,9 @@ namespace gardaNix.Screens.Pages
         /// </summary>
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
-            Main mainPage = Application.Current.Windows.OfType<Main>().First(w => w.Name.Equals("Main1") == true);
-            mainPage.otherConnect.Visibility = Visibility.Visible;
-            mainPage.homeConnect.Visibility = Visibility.Hidden;
+            Main mainWindow = Application.Current.Windows.OfType<Main>().First(w => w.Name.Equals("Main1") == true);
+            mainWindow.otherConnect.Visibility = Visibility.Visible;
+            mainWindow.homeConnect.Visibility = Visibility.Hidden;
             gardaNixLibrary.App.Settings.getredialAutomatically();
             redialAutomatically.IsChecked = gardaNixLibrary.App.Settings.getredialAutomatically();
             autoconnect.IsChecked = gardaNixLibrary.App.Settings.getautoconnect();
@@ -269,9 +269,7 @@ namespace gardaNix.Screens.Pages
                     Assembly executingAssembly = Assembly.GetExecutingAssembly();
                     if (isChecked)
                     {
-                        {
-                            registryKey.SetValue(executingAssembly.GetName().Name, AppDomain.CurrentDomain.BaseDirectory + "gardaNix.exe");
-                        }
+                        registryKey.SetValue(executingAssembly.GetName().Name, AppDomain.CurrentDomain.BaseDirectory + "gardaNix.exe");
                     }
                     else
                     {

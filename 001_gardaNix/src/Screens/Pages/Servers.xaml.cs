@@ -28,12 +28,12 @@ namespace gardaNix.Screens.Pages
         /// </summary>
         public void listitems()
         {
-            List<Server> uplist = new List<Server>();
-            foreach (Server si in gardaNixLibrary.App.Settings.getServers(gardaNixLibrary.App.Settings.defaultProtocol))
+            List<Server> servers = new List<Server>();
+            foreach (Server server in gardaNixLibrary.App.Settings.getServers(gardaNixLibrary.App.Settings.defaultProtocol))
             {
-                uplist.Add(si);
+                servers.Add(server);
             }
-            DataContext = uplist;
+            DataContext = servers;
         }
 
         public Servers()
@@ -106,9 +106,9 @@ namespace gardaNix.Screens.Pages
                 await gardaNixLibrary.vpn.favserver(server);
                 // The lookup is over all servers, not only the current protocol's. First throws if
                 // the id is not stored, and the catch logs that.
-                Server[] srvs = gardaNixLibrary.App.Settings.getServers();
-                srvs.Where((Server item) => item.id == server.id).First().is_favourited = server.is_favourited;
-                gardaNixLibrary.App.Settings.setServers(srvs);
+                Server[] servers = gardaNixLibrary.App.Settings.getServers();
+                servers.Where((Server item) => item.id == server.id).First().is_favourited = server.is_favourited;
+                gardaNixLibrary.App.Settings.setServers(servers);
             }
             catch (Exception ex)
             {
@@ -118,9 +118,9 @@ namespace gardaNix.Screens.Pages
 
         private async void Page_Loaded(object sender, RoutedEventArgs e)
         {
-            Main mainPage = Application.Current.Windows.OfType<Main>().First(w => w.Name.Equals("Main1") == true);
-            mainPage.otherConnect.Visibility = Visibility.Visible;
-            mainPage.homeConnect.Visibility = Visibility.Hidden;
+            Main mainWindow = Application.Current.Windows.OfType<Main>().First(w => w.Name.Equals("Main1") == true);
+            mainWindow.otherConnect.Visibility = Visibility.Visible;
+            mainWindow.homeConnect.Visibility = Visibility.Hidden;
 
             // A default server is chosen before listing, so a later connect has a target.
             if (gardaNixLibrary.App.Settings.getServer() == null)
@@ -130,14 +130,14 @@ namespace gardaNix.Screens.Pages
             this.listitems();
             if (gardaNixLibrary.vpn.isConnected())
             {
-                Server cserver = gardaNixLibrary.vpn.getConnectedServer();
-                mainPage.lblLocation.Content = cserver.name;
+                Server connectedServer = gardaNixLibrary.vpn.getConnectedServer();
+                mainWindow.lblLocation.Content = connectedServer.name;
             }
             else
             {
                 // When disconnected, the IP is refreshed before asking for the current location.
                 await gardaNixLibrary.vpn.getip();
-                mainPage.lblLocation.Content = await gardaNixLibrary.App.Settings.getCurrentLocation();
+                mainWindow.lblLocation.Content = await gardaNixLibrary.App.Settings.getCurrentLocation();
             }
         }
 
@@ -166,14 +166,14 @@ namespace gardaNix.Screens.Pages
 
         private void TextBox_KeyUp(object sender, KeyEventArgs e)
         {
-            List<Server> uplist = new List<Server>();
+            List<Server> servers = new List<Server>();
             // Case-insensitive substring match on name. Empty text lists every server of the
             // current protocol.
-            foreach (Server si in gardaNixLibrary.App.Settings.getServers(gardaNixLibrary.App.Settings.defaultProtocol).Where(item => item.name.ToLower().Contains(searchServer.Text.ToLower())))
+            foreach (Server server in gardaNixLibrary.App.Settings.getServers(gardaNixLibrary.App.Settings.defaultProtocol).Where(item => item.name.ToLower().Contains(searchServer.Text.ToLower())))
             {
-                uplist.Add(si);
+                servers.Add(server);
             }
-            DataContext = uplist;
+            DataContext = servers;
         }
 
         private void searchServer_LostFocus(object sender, RoutedEventArgs e)

@@ -51,8 +51,8 @@ namespace gardaNix.Screens.Pages
         private async void Button_Click_1(object sender, RoutedEventArgs e)
         {
             this.Close();
-            Main mainPage = Application.Current.Windows.OfType<Main>().First(w => w.Name.Equals("Main1") == true);
-            mainPage.loadinggif(true);
+            Main mainWindow = Application.Current.Windows.OfType<Main>().First(w => w.Name.Equals("Main1") == true);
+            mainWindow.loadinggif(true);
           gardaNixLibrary.vpn.unprotectDNSLeak();
             gardaNixLibrary.App.Settings.openVPN();
             focuswindow();
@@ -60,7 +60,7 @@ namespace gardaNix.Screens.Pages
             ((Main)Owner).ContentFrame.Source = new Uri("Pages/Home.xaml", UriKind.Relative);
             gardaNixLibrary.App.Settings.IntentionalConnect = false;
             gardaNixLibrary.App.Settings.skipAuthenticationCheck = true;
-            await mainPage.connect(2000);
+            await mainWindow.connect(2000);
         }
     }
 }
