@@ -252,7 +252,7 @@ namespace gardaNix.Screens {
             toaster("You are disconnected from gardaNix");
             vpn.unprotectDNSLeak();
             try {
-                var getloadingtype = ((Main)Window.GetWindow(this)).loading.Visibility;
+                var loadingVisibility = ((Main)Window.GetWindow(this)).loading.Visibility;
                 try {
                     loadinggif(false);
                     try {
